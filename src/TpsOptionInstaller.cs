@@ -39,16 +39,10 @@ namespace DRAVEVIO.Robotics.Tps
 
 			try
 			{
-				_appPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-				if(_appPath.StartsWith("file:"))
-				{
-					_appPath = _appPath.Remove(0,6);
-				}
-
-				// The trailing backslash makes _appPath end with a separator, which later string
-				// concatenation relies on; GetFullPath also normalizes any forward slashes left
-				// from the URI.
-				_appPath = System.IO.Path.GetFullPath(string.Format("{0}\\", _appPath));
+				// CodeBase is the file URI that the assembly was loaded from; the folder of its local
+				// path gets a trailing separator, which later string concatenation relies on.
+				_appPath = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+				_appPath = System.IO.Path.GetFullPath(_appPath + System.IO.Path.DirectorySeparatorChar);
 				_tempDir = System.IO.Path.GetTempPath();
 			}
 			catch(Exception e)

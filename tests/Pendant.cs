@@ -82,6 +82,7 @@ namespace Tps.Tests
             catch (TafLoginException e) { refused = e; }
             ((ITacSetupPostPhase)Root).Install(Site, Folder);
             Send("STARTUPREADY", "", null);
+            Assert.True(Pump(() => Trace.Contains("Connection event: Connected")), "the controller's watch saw nothing");
             return refused;
         }
 
@@ -92,10 +93,10 @@ namespace Tps.Tests
             TafReflector.SendTafReflectorMessage(msg);
         }
 
-        // Pumps this thread's messages until the condition holds, for five seconds at the most.
-        public static bool Pump(Func<bool> until)
+        // Pumps this thread's messages until the condition holds or the time is up.
+        public static bool Pump(Func<bool> until, double seconds = 5)
         {
-            DateTime end = DateTime.Now.AddSeconds(5);
+            DateTime end = DateTime.Now.AddSeconds(seconds);
             while (!until())
             {
                 if (DateTime.Now > end) return false;
@@ -105,15 +106,17 @@ namespace Tps.Tests
             return true;
         }
 
-        public static Form[] Windows(string caption)
+        // The open windows with the text in their title or in a label.
+        public static Form[] Showing(string text)
         {
-            return Application.OpenForms.Cast<Form>().Where(f => f.Text == caption).ToArray();
+            return Application.OpenForms.Cast<Form>()
+                .Where(f => f.Visible && (f.Text == text || Find<Label>(f, l => l.Text.Contains(text)) != null)).ToArray();
         }
 
-        public static Form WaitFor(string caption)
+        public static Form WaitFor(string text)
         {
-            Assert.True(Pump(() => Windows(caption).Length > 0), "no window '" + caption + "'");
-            return Windows(caption)[0];
+            Assert.True(Pump(() => Showing(text).Length > 0), "no window shows '" + text + "'");
+            return Showing(text)[0];
         }
 
         public static T Find<T>(Control parent, Func<T, bool> match) where T : Control

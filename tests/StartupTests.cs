@@ -17,13 +17,13 @@ namespace Tps.Tests
         }
 
         [Fact]
-        public void InstallThrowsTafLoginExceptionWhenDefaultUserIsRefused()
+        public void RefusedLogonThrowsTafLoginExceptionAndAsksForANewLogonWhenStartupIsReady()
         {
             using (Pendant p = new Pendant("Operator=secret\n"))
             {
                 TafLoginException refused = p.Start();
-                Assert.NotNull(refused);
                 Assert.IsType<DRAVEVIO.Robotics.GeneralException>(refused.InnerException);
+                Pendant.WaitFor("Password:");
             }
         }
     }

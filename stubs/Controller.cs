@@ -83,7 +83,7 @@ namespace DRAVEVIO.Robotics.Dcl
             }
         }
 
-        public string Name { get { return Path.GetFileName(_url); } }
+        public string Name { get { return new DirectoryInfo(_url).Name; } }
 
         public string Id { get { return _url; } }
 

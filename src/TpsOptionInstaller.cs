@@ -104,9 +104,9 @@ namespace DRAVEVIO.Robotics.Tps
 							catch(GeneralException e)
 							{
                                 ExceptionHelp.TraceHandledSystemExceptions("TpsOptionInstaller.cs", "InstallOptions", e, "!!! Failed to install option");
-								// A failure in one option returns immediately, so later options
-								// are not installed and automatic views are not started.
-								return;
+								// A failure in one option skips only that option; later options
+								// are still installed and automatic views are started.
+								continue;
 							}
 						}
 

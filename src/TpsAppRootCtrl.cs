@@ -87,7 +87,7 @@ namespace DRAVEVIO.Robotics.Tps
         #endregion
 
         [DllImport("GTPUServicesClient.dll", CharSet = CharSet.Unicode)]
-        internal static extern int progress_bar(string message, uint color, int perhexcentage, bool waiting);
+        internal static extern int progress_bar(string message, uint color, int percentage, bool waiting);
 
         #region public methods
 

@@ -2,12 +2,12 @@
 #include <stdio.h>
 #include <stdint.h>
 
-int progress_bar(const uint16_t *message, unsigned int color, int perhexcentage, int waiting)
+int progress_bar(const uint16_t *message, unsigned int color, int percentage, int waiting)
 {
     printf("[progress_bar] ");
     for (; message && *message; message++)
         putchar(*message < 128 ? *message : '?');
-    printf(" (color 0x%06x, %d, %s)\n", color, perhexcentage, waiting ? "waiting" : "done");
+    printf(" (color 0x%06x, %d, %s)\n", color, percentage, waiting ? "waiting" : "done");
     fflush(stdout);
     return 0;
 }

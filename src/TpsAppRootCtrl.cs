@@ -951,15 +951,15 @@ namespace DRAVEVIO.Robotics.Tps
                         {
                             //Ignore error (Controller has stopped)
                             GeneralException dclException = ex as GeneralException;
-                            bool wellKnownExceptiopn = true;
+                            bool unexpectedException = true;
                             // A GeneralException is traced unless its code is controller-stopped
                             // or logoff-not-completed. Any other exception type is always traced.
                             if (dclException != null)
                             {
                                 Dcl.ReturnCodeRobAPI lastErrHResult = (Dcl.ReturnCodeRobAPI)dclException.HResult;
-                                wellKnownExceptiopn = (lastErrHResult != Dcl.ReturnCodeRobAPI.E_CONTROLLER_HAS_STOPPED) && (lastErrHResult != Dcl.ReturnCodeRobAPI.E_LOGOFF_NOT_COMPLETED);
+                                unexpectedException = (lastErrHResult != Dcl.ReturnCodeRobAPI.E_CONTROLLER_HAS_STOPPED) && (lastErrHResult != Dcl.ReturnCodeRobAPI.E_LOGOFF_NOT_COMPLETED);
                             }
-                            if (wellKnownExceptiopn)
+                            if (unexpectedException)
                             {
                                 Dcl.ExceptionHelp.TraceHandledSystemExceptions(this, "TafReflector_TafReflectorMessage", ex);
                             }

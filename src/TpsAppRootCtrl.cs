@@ -38,7 +38,7 @@ namespace DRAVEVIO.Robotics.Tps
         private string _outOfMemoryRestartMessageTitle;
         private string _outOfMemoryRestartMessage;
         private string _enterSystemFailureMessageTitle;
-        private string _enterSystemFailureMessageMessage;
+        private string _enterSystemFailureMessage;
         string _cName = string.Empty;
         string _cId = string.Empty;
         string _cUrl = string.Empty;
@@ -510,7 +510,7 @@ namespace DRAVEVIO.Robotics.Tps
                 _outOfMemoryRestartMessageTitle = res.GetString("COMMON_TXT_OUTOFMEMRESTARTTITLE");
                 _outOfMemoryRestartMessage = res.GetString("COMMON_TXT_OUTOFMEMRESTARTMSG");
                 _enterSystemFailureMessageTitle = res.GetString("COMMON_TXT_ENTERSYSTEMFAILURETITLE");
-                _enterSystemFailureMessageMessage = res.GetString("COMMON_TXT_ENTERSYSTEMFAILUREMSG");
+                _enterSystemFailureMessage = res.GetString("COMMON_TXT_ENTERSYSTEMFAILUREMSG");
                 #endregion
             }
             catch (Exception ex)
@@ -683,7 +683,7 @@ namespace DRAVEVIO.Robotics.Tps
                 _tafSite.CloseItemsEx();
                 _tafSite.StartSysItems();
                 GTPUMessageBox.Show(null,
-                    null, _enterSystemFailureMessageMessage, _enterSystemFailureMessageTitle, MessageBoxIcon.Error,
+                    null, _enterSystemFailureMessage, _enterSystemFailureMessageTitle, MessageBoxIcon.Error,
                      MessageBoxButtons.OK);
 
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;

@@ -24,7 +24,7 @@ namespace DRAVEVIO.Robotics.Tps
     {
         #region Private members
 
-        private const string _desCUSTOMER_XML = "/Temp/rapid_edit_rules.xml";
+        private const string _tempEditRulesXml = "/Temp/rapid_edit_rules.xml";
         private bool _installed;
         private Dcl.Controller _c;
         private Dcl.Netscan _netscan;
@@ -1098,10 +1098,10 @@ namespace DRAVEVIO.Robotics.Tps
                         {
                             // Removed on each restart in case it was left behind. A failure here
                             // is handled and does not stop the restart.
-                            if (System.IO.File.Exists(_desCUSTOMER_XML))    // Just in case it was not deleted when RAPID program was stopped.
+                            if (System.IO.File.Exists(_tempEditRulesXml))    // Just in case it was not deleted when RAPID program was stopped.
                             {
                                 Dcl.NetTrace.Write("[TpsAppRootCtrl]xml meta data file is present in tpu\n");
-                                System.IO.File.Delete(_desCUSTOMER_XML);
+                                System.IO.File.Delete(_tempEditRulesXml);
                             }
                             else
                             {

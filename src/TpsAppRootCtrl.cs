@@ -857,7 +857,7 @@ namespace DRAVEVIO.Robotics.Tps
                 GTPUMessageBox.Show(null, null,
                     res.GetString("VIEWBR_TXT_VCRESTARTMSG"),
                     res.GetString("VIEWBR_TXT_VCRESTARTMSGCAP"),
-                    MessageBoxIcon.Information, (string[])null);
+                    MessageBoxIcon.Information, null);
             }
             catch (Exception ex)
             {
